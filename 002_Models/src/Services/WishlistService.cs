@@ -13,8 +13,8 @@ namespace PelnoTia.Addin.Services
 {
     public class WishlistService
     {
-        private const string BaseUrl = "https://blocks-api.example";
-        private const string AnonKey = "YOUR_SUPABASE_ANON_KEY";
+        private static string BaseUrl => PelnoTia.Addin.Modern.Services.ModernProLibraryService.SupabaseUrl;
+        private static string AnonKey => PelnoTia.Addin.Modern.Services.ModernProLibraryService.SupabaseAnonKey;
 
         public async Task<List<string>> GetWishlistVariantIdsAsync(string userId, string accessToken)
         {

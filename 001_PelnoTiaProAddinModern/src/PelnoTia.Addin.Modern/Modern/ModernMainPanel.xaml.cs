@@ -27,8 +27,8 @@ namespace PelnoTia.Addin.Modern
         private readonly ModernSessionStore _sessionStore = new ModernSessionStore();
         private readonly ModernSuiteProductsService _suiteProductsService = new ModernSuiteProductsService();
         private const string TexturesInstallerFunctionName = "revitblocks-texturas-generate-download";
-        private const string EdgeFunctionsUrl = "https://YOUR_PROJECT_REF.supabase.co/functions/v1";
-        private const string SupabaseAnonKey = "YOUR_SUPABASE_ANON_KEY";
+        private static string EdgeFunctionsUrl => ModernProLibraryService.SupabaseUrl + "/functions/v1";
+        private static string SupabaseAnonKey => ModernProLibraryService.SupabaseAnonKey;
         private const string CatalogToolsDirectory = @"D:\RBPRO_REPOS\RevitBlocks.CatalogTools";
         private const string CatalogThumbnailsDirectory = @"D:\RBPROSITE\catalogo\thumbnails_pro\isometric_poc\thumbs_consolidated";
         private const string PublicationReportsDirectory = @"D:\RBPROSITE\catalogo\relatorios\publicacao";

@@ -133,7 +133,7 @@ namespace PelnoTia.Addin.Modern.Services
             {
                 try
                 {
-                    return await GetFilesWithMetadataFallbackAsync(accessToken, (includeMetadata, includeIsometricThumbnails) => $"https://library-backend.example/rest/v1/revitblocks_pro_files?is_active=eq.true&catalog_status=eq.active{BuildTaxonomyPathScopeFilter(node.TaxonomyFilterValue)}&select={BuildSelect(true, includeMetadata, includeIsometricThumbnails)}&order=sort_order.asc");
+                    return await GetFilesWithMetadataFallbackAsync(accessToken, (includeMetadata, includeIsometricThumbnails) => $"{ModernProLibraryService.SupabaseUrl}/rest/v1/revitblocks_pro_files?is_active=eq.true&catalog_status=eq.active{BuildTaxonomyPathScopeFilter(node.TaxonomyFilterValue)}&select={BuildSelect(true, includeMetadata, includeIsometricThumbnails)}&order=sort_order.asc");
                 }
                 catch (Exception)
                 {
@@ -141,7 +141,7 @@ namespace PelnoTia.Addin.Modern.Services
                 }
             }
 
-            return await GetFilesWithMetadataFallbackAsync(accessToken, (includeMetadata, includeIsometricThumbnails) => $"https://library-backend.example/rest/v1/revitblocks_pro_files?is_active=eq.true&catalog_status=eq.active{BuildFilter("category", node.Category)}{BuildFilter("subcategory", node.Subcategory)}{BuildFilter("package_group", node.PackageGroup)}&select={BuildSelect(true, includeMetadata, includeIsometricThumbnails)}&order=sort_order.asc");
+            return await GetFilesWithMetadataFallbackAsync(accessToken, (includeMetadata, includeIsometricThumbnails) => $"{ModernProLibraryService.SupabaseUrl}/rest/v1/revitblocks_pro_files?is_active=eq.true&catalog_status=eq.active{BuildFilter("category", node.Category)}{BuildFilter("subcategory", node.Subcategory)}{BuildFilter("package_group", node.PackageGroup)}&select={BuildSelect(true, includeMetadata, includeIsometricThumbnails)}&order=sort_order.asc");
         }
 
         public async Task<List<ModernProFileItem>> GetLatestFilesAsync(
@@ -154,7 +154,7 @@ namespace PelnoTia.Addin.Modern.Services
             }
 
             var safeLimit = Math.Max(1, Math.Min(limit, 100));
-            return await GetFilesWithMetadataFallbackAsync(accessToken, (includeMetadata, includeIsometricThumbnails) => $"https://library-backend.example/rest/v1/revitblocks_pro_files?is_active=eq.true&catalog_status=eq.active&select={BuildSelect(true, includeMetadata, includeIsometricThumbnails)}&order=created_at.desc,id.desc&limit={safeLimit}");
+            return await GetFilesWithMetadataFallbackAsync(accessToken, (includeMetadata, includeIsometricThumbnails) => $"{ModernProLibraryService.SupabaseUrl}/rest/v1/revitblocks_pro_files?is_active=eq.true&catalog_status=eq.active&select={BuildSelect(true, includeMetadata, includeIsometricThumbnails)}&order=created_at.desc,id.desc&limit={safeLimit}");
         }
 
         private async Task<List<ModernProFileItem>> GetFilesWithMetadataFallbackAsync(
@@ -350,7 +350,7 @@ namespace PelnoTia.Addin.Modern.Services
             var order = includeTaxonomyPath
                 ? "category.asc,taxonomy_path.asc,subcategory.asc,package_group.asc,id.asc"
                 : "category.asc,subcategory.asc,package_group.asc,id.asc";
-            var url = $"https://library-backend.example/rest/v1/revitblocks_pro_files?is_active=eq.true&catalog_status=eq.active{(category == null ? "" : BuildFilter("category", category))}&select={select}&order={order}";
+            var url = $"{ModernProLibraryService.SupabaseUrl}/rest/v1/revitblocks_pro_files?is_active=eq.true&catalog_status=eq.active{(category == null ? "" : BuildFilter("category", category))}&select={select}&order={order}";
             var allRows = new List<NavigationRow>();
 
             using (var client = CreateClient(accessToken))
@@ -651,7 +651,7 @@ namespace PelnoTia.Addin.Modern.Services
             };
 
             client.DefaultRequestHeaders.Clear();
-            client.DefaultRequestHeaders.Add("apikey", "YOUR_SUPABASE_ANON_KEY");
+            client.DefaultRequestHeaders.Add("apikey", ModernProLibraryService.SupabaseAnonKey);
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             return client;

@@ -10,8 +10,8 @@ namespace PelnoTia.Addin.Modern.Services
 {
     internal static class ModernTelemetryService
     {
-        private const string Endpoint = "https://backend-project.example/functions/v1/addin-telemetry";
-        private const string SupabaseAnonKey = "<SUPABASE_ANON_KEY>";
+        private static string Endpoint => ModernProLibraryService.SupabaseUrl + "/functions/v1/addin-telemetry";
+        private static string SupabaseAnonKey => ModernProLibraryService.SupabaseAnonKey;
         private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
         private static readonly object DiagnosticLogLock = new object();
         private static readonly Guid SessionId = Guid.NewGuid();

@@ -1,0 +1,12 @@
+namespace PelnoTia.Addin.Models
+{
+    public class StoreProductItem
+    {
+        public string Id { get; set; }
+        public string VariantId { get; set; }
+        public string Title { get; set; }
+        public string Description { get; set; }
+        public string ImageUrl { get; set; }
+        public string PriceText { get; set; }
+    }
+}
