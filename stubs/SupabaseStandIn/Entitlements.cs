@@ -52,3 +52,35 @@ public sealed partial class Store
         }
     }
 }
+
+public sealed partial class Store
+{
+    private readonly Dictionary<string, int> _linkUses = new();
+
+    /// <summary>Counts one use of a download link; renew starts a new link. False once the link is spent.</summary>
+    public bool UseDownloadLink(string linkKey, bool renew, int usesPerLink)
+    {
+        lock (Sync)
+        {
+            var used = renew ? 0 : _linkUses.GetValueOrDefault(linkKey);
+            if (used >= usesPerLink)
+                return false;
+            _linkUses[linkKey] = used + 1;
+            return true;
+        }
+    }
+
+    public bool HasPackage(StandInUser user, string referenceId)
+    {
+        lock (Sync)
+            return referenceId != null && Table("revitblocks_pro_access").Any(r => (string)r["user_id"] == user.Id && (string)r["reference_id"] == referenceId);
+    }
+
+    /// <summary>Test-only: gives a user a legacy package (a revitblocks_pro_access row).</summary>
+    public void GrantPackage(string email, string referenceId)
+    {
+        var user = UserByEmail(email) ?? throw new ArgumentException("Unknown user " + email);
+        lock (Sync)
+            Table("revitblocks_pro_access").Add(new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["user_id"] = user.Id, ["reference_id"] = referenceId });
+    }
+}
