@@ -12,6 +12,8 @@ using System.Windows.Threading;
 using PelnoTia.Addin.Models;
 using PelnoTia.Addin.Services;
 using PelnoTia.Addin.Windows;
+using PelnoTia.Addin.Modern.Models;
+using PelnoTia.Addin.Modern.Services;
 using WinFormsFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 using WinFormsDialogResult = System.Windows.Forms.DialogResult;
 
@@ -19,7 +21,7 @@ namespace PelnoTia.Addin
 {
     public partial class MainPanel : System.Windows.Controls.UserControl
     {
-        private readonly SupabaseAuthService _authService = new SupabaseAuthService();
+        private readonly ModernAuthService _authService = new ModernAuthService();
         private readonly SupabaseDataService _dataService = new SupabaseDataService();
         private readonly ProDownloadService _downloadService = new ProDownloadService();
         private readonly ZipExtractionService _zipService = new ZipExtractionService();
@@ -28,7 +30,7 @@ namespace PelnoTia.Addin
 
         private bool _isAuthenticated;
 
-        private SupabaseAuthSession _currentSession;
+        private ModernAuthSession _currentSession;
         private string _currentUserId;
         private string _currentUserEmail = "-";
 
@@ -470,7 +472,7 @@ namespace PelnoTia.Addin
             }
         }
 
-        private async Task LoadUserAccessStateAsync(SupabaseAuthSession session, string email)
+        private async Task LoadUserAccessStateAsync(ModernAuthSession session, string email)
         {
             if (session == null || string.IsNullOrWhiteSpace(session.AccessToken))
                 throw new Exception("Sessão inválida.");

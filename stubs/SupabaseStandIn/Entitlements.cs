@@ -18,7 +18,7 @@ public sealed partial class Store
             ["user_id"] = user.Id,
             ["user_email"] = user.Email,
             ["plan_code"] = "free",
-            ["plan_label"] = "Gratuito",
+            ["plan_label"] = "Grátis",
             ["status"] = "active",
             ["is_active"] = true,
             ["is_founder"] = false,
