@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 namespace PelnoTia.Addin.Models
 {
@@ -17,5 +18,13 @@ namespace PelnoTia.Addin.Models
         public bool IsInLibrary { get; set; }
         public string UserCategory { get; set; }
         public DateTime LastUsedAt { get; set; }
+
+        public bool IsSelected { get; set; }
+        public bool IsBusy { get; set; }
+        public int DownloadProgress { get; set; }
+        public string DownloadStatus { get; set; }
+        public string ActionStatus { get; set; }
+        public bool IsDownloadCancelable { get; set; }
+        public CancellationTokenSource DownloadCancellation { get; set; }
     }
 }

@@ -1,0 +1,10 @@
+namespace PelnoTia.Addin.Models
+{
+    public enum ToastType
+    {
+        Info,
+        Success,
+        Warning,
+        Error
+    }
+}

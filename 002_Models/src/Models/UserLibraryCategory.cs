@@ -1,0 +1,17 @@
+using System.Runtime.Serialization;
+
+namespace PelnoTia.Addin.Models
+{
+    [DataContract]
+    public class UserLibraryCategory
+    {
+        [DataMember(Name = "id", EmitDefaultValue = false)]
+        public string Id { get; set; }
+
+        [DataMember(Name = "user_id")]
+        public string UserId { get; set; }
+
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+    }
+}
