@@ -202,6 +202,8 @@ namespace PelnoTia.Addin.Modern
         private async void ModernMainPanel_Loaded(object sender, RoutedEventArgs e)
         {
             SetAuthBusy(false);
+            _ = RefreshSuiteProductsStatusAsync();
+            _ = RefreshAuditHistoryAsync();
             await RestoreSavedSessionAsync();
         }
 
