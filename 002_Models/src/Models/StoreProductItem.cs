@@ -8,5 +8,7 @@ namespace PelnoTia.Addin.Models
         public string Description { get; set; }
         public string ImageUrl { get; set; }
         public string PriceText { get; set; }
+        public bool IsFavorite { get; set; }
+        public bool IsInLibrary { get; set; }
     }
 }

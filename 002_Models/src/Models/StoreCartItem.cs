@@ -1,0 +1,8 @@
+namespace PelnoTia.Addin.Models
+{
+    public class StoreCartItem
+    {
+        public StoreProductItem Product { get; set; }
+        public int Quantity { get; set; }
+    }
+}
