@@ -114,7 +114,7 @@ namespace PelnoTia.Addin.Modern
 			try
 			{
 				IReadOnlyList<ModernSuiteProductItem> products = await _suiteProductsService.GetProductsAsync();
-				_familiesUpdateProduct = products.FirstOrDefault(product => product != null && string.Equals(product.ProductKey, "brisato-families", StringComparison.OrdinalIgnoreCase));
+				_familiesUpdateProduct = products.FirstOrDefault(product => product != null && string.Equals(product.ProductKey, "revitblocks-families", StringComparison.OrdinalIgnoreCase));
 				if (_familiesUpdateProduct != null && _familiesUpdateProduct.HasUpdateAvailable)
 				{
 					UpdateStatusText.Text = "• " + PelnoTia.Addin.Modern.Localization.ModernLocalization.LibraryUpdateNewVersionAvailable + ": " + _familiesUpdateProduct.AvailableVersion;
