@@ -15,6 +15,8 @@ namespace PelnoTia.Addin
 
         public static RevitFamilyLoadHandler FamilyLoadHandler { get; private set; }
         public static ExternalEvent FamilyLoadExternalEvent { get; private set; }
+        public static RevitFamilyLoadHandler FamilyInsertService => FamilyLoadHandler;
+        public static ExternalEvent FamilyInsertExternalEvent => FamilyLoadExternalEvent;
 
         public Result OnStartup(UIControlledApplication application)
         {
