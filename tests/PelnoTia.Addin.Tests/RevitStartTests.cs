@@ -34,15 +34,20 @@ public class RevitStartTests
         Assert.Equal(Result.Succeeded, new App().OnStartup(host));
 
         var buttons = host.Tabs["RevitBlocks Pro"].SelectMany(p => p.GetItems()).Cast<PushButton>().ToList();
-        Assert.Equal(new[] { "Painel", "Ferramentas" }, host.Tabs["RevitBlocks Pro"].Select(p => p.Name));
-        Assert.Equal(new[] { "PelnoTia.Addin.Command", "PelnoTia.Addin.Commands.StandardizeProjectUnitsCommand" }, buttons.Select(b => b.ClassName));
+        Assert.Equal(new[] { "Painel", "Ferramentas", ModernLocalization.RibbonHubPanel, ModernLocalization.RibbonTexturesPanel }, host.Tabs["RevitBlocks Pro"].Select(p => p.Name));
+        Assert.Equal(new[] { "PelnoTia.Addin.Command", "PelnoTia.Addin.Commands.StandardizeProjectUnitsCommand", "PelnoTia.Addin.ModernCommand", "PelnoTia.Addin.Modern.Commands.OpenTexturesCommand" }, buttons.Select(b => b.ClassName));
         var pane = app.GetDockablePane(App.PaneId);
+        var modernPane = app.GetDockablePane(App.ModernPaneId);
         Assert.IsType<MainPanelProvider>(pane.Provider);
+        Assert.IsType<MainPanelProvider>(modernPane.Provider);
 
         string message = null;
         Assert.Equal(Result.Succeeded, buttons[0].Click(app, ref message));
         Assert.True(pane.IsShown());
         buttons[0].Click(app, ref message);
+        Assert.False(pane.IsShown());
+        Assert.Equal(Result.Succeeded, buttons[2].Click(app, ref message));
+        Assert.True(modernPane.IsShown());
         Assert.False(pane.IsShown());
 
         App.FamilyLoadHandler.PendingRequest = new RevitInsertRequest { FilePath = NewRfa("Mesa"), FileTitle = "Mesa" };
@@ -106,5 +111,22 @@ public class RevitStartTests
 
         Assert.Equal(new[] { ModernLocalization.FamilyInsertGenericFailed }, messages);
         Assert.Empty(new FilteredElementCollector(app.ActiveUIDocument.Document));
+    }
+
+    [Fact]
+    public void OpenTexturesWithoutTheTexturesAddinSaysItIsNotFound()
+    {
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            Assert.Equal(Result.Succeeded, Run(new PelnoTia.Addin.Modern.Commands.OpenTexturesCommand(), OpenProject()));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        Assert.Contains("Texturas PRO: " + ModernLocalization.TexturesNotFoundMessage, output.ToString());
     }
 }

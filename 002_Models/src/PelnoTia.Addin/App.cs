@@ -4,6 +4,8 @@ using System.Reflection;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using PelnoTia.Addin.Modern;
+using PelnoTia.Addin.Modern.Localization;
 using PelnoTia.Addin.Services;
 
 namespace PelnoTia.Addin
@@ -12,6 +14,8 @@ namespace PelnoTia.Addin
     {
         public static readonly DockablePaneId PaneId =
             new DockablePaneId(new Guid("8AA417B3-0456-4910-9980-55DA1C20A390"));
+        public static readonly DockablePaneId ModernPaneId =
+            new DockablePaneId(new Guid("5B0C7E21-3D4A-4F6B-9C2E-7A1D8E4F6B30"));
 
         public static RevitFamilyLoadHandler FamilyLoadHandler { get; private set; }
         public static ExternalEvent FamilyLoadExternalEvent { get; private set; }
@@ -74,6 +78,11 @@ namespace PelnoTia.Addin
                         standardizeButton.ToolTip = "Aplicar o padrão Métrico BR - m, kg, °C ao projeto atual";
                 }
 
+                AddButtonOnce(application, ModernLocalization.RibbonHubPanel, "ToggleModernPanel",
+                    ModernLocalization.RibbonOpenHubButton, "PelnoTia.Addin.ModernCommand", ModernLocalization.RibbonOpenHubToolTip);
+                AddButtonOnce(application, ModernLocalization.RibbonTexturesPanel, "OpenTextures",
+                    ModernLocalization.RibbonOpenTexturesButton, "PelnoTia.Addin.Modern.Commands.OpenTexturesCommand", ModernLocalization.RibbonOpenTexturesToolTip);
+
                 FamilyLoadHandler = new RevitFamilyLoadHandler();
                 FamilyLoadExternalEvent = ExternalEvent.Create(FamilyLoadHandler);
 
@@ -82,6 +91,7 @@ namespace PelnoTia.Addin
                     PaneId,
                     "RevitBlocks Pro",
                     paneProvider);
+                application.RegisterDockablePane(ModernPaneId, "RevitBlocks Pro Hub", new MainPanelProvider(() => new ModernMainPanel()));
 
                 application.Idling += Application_Idling;
 
@@ -96,6 +106,23 @@ namespace PelnoTia.Addin
         }
 
         static bool _startupPaneShown = false;
+
+        /// <summary>Adiciona um botão ao painel da aba RevitBlocks Pro, criando o painel se preciso, sem duplicar.</summary>
+        static void AddButtonOnce(UIControlledApplication application, string panelName, string name, string text, string className, string toolTip)
+        {
+            RibbonPanel panel = null;
+            foreach (RibbonPanel p in application.GetRibbonPanels("RevitBlocks Pro"))
+                if (p.Name == panelName) { panel = p; break; }
+
+            if (panel == null)
+                panel = application.CreateRibbonPanel("RevitBlocks Pro", panelName);
+
+            foreach (RibbonItem item in panel.GetItems())
+                if (item.Name == name) return;
+
+            if (panel.AddItem(new PushButtonData(name, text, Assembly.GetExecutingAssembly().Location, className)) is PushButton button)
+                button.ToolTip = toolTip;
+        }
 
         public Result OnShutdown(UIControlledApplication application)
         {
@@ -131,6 +158,8 @@ namespace PelnoTia.Addin
     [Transaction(TransactionMode.Manual)]
     public class Command : IExternalCommand
     {
+        protected virtual DockablePaneId PaneId => App.PaneId;
+
         public Result Execute(
             ExternalCommandData commandData,
             ref string message,
@@ -138,7 +167,7 @@ namespace PelnoTia.Addin
         {
             try
             {
-                var pane = commandData.Application.GetDockablePane(App.PaneId);
+                var pane = commandData.Application.GetDockablePane(PaneId);
 
                 if (pane == null)
                 {
@@ -162,5 +191,12 @@ namespace PelnoTia.Addin
                 return Result.Failed;
             }
         }
+    }
+
+    /// <summary>Mostra ou oculta o painel do Hub Modern, com a mesma lógica do Command.</summary>
+    [Transaction(TransactionMode.Manual)]
+    public class ModernCommand : Command
+    {
+        protected override DockablePaneId PaneId => App.ModernPaneId;
     }
 }
