@@ -41,6 +41,7 @@ public class HubTests
         }
 
         Assert.Equal("0.9.84", ModernAppInfo.InstalledModernVersion);
+        Assert.Equal("0.9.84", ModernAppInfo.VersionLabel);
         try
         {
             var newer = await FamiliesWithRow("0.9.91", "https://downloads.revitblocks.test/setup-0.9.91.exe");

@@ -2424,6 +2424,9 @@ namespace PelnoTia.Addin.Modern
             {
                 IReadOnlyList<ModernSuiteProductItem> products = await _suiteProductsService.GetProductsAsync();
                 SuiteProductsItemsControl.ItemsSource = LocalizeSuiteProducts(products);
+                UpdateStatusText.Text = ModernLocalization.FormatText(
+                    ModernLocalization.MainPanelUpdateStatusFormat,
+                    ModernLocalization.LocalizeLibraryUpdateStatus(ModernAppInfo.UpdateStatusLabel));
             }
             catch
             {

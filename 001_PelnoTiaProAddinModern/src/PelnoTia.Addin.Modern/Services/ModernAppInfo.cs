@@ -8,7 +8,7 @@ namespace PelnoTia.Addin.Modern.Services
         public static string InstalledModernVersion { get; } = typeof(ModernAppInfo).Assembly.GetName().Version.ToString(3);
 
         public static string VersionLabel =>
-            typeof(ModernAppInfo).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+            typeof(ModernAppInfo).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0]
             ?? InstalledModernVersion;
 
         /// <summary>Whether the suite registry answer last received offers a newer version of this add-in.</summary>
