@@ -2279,6 +2279,9 @@ namespace PelnoTia.Addin.Windows
                     return proFile;
                 }
 
+                if ((item.VariantId ?? "").StartsWith("pro_", StringComparison.OrdinalIgnoreCase))
+                    continue; // a "pro_" + id item is that one file, not any file of its package
+
                 if (string.Equals(proFile.reference_id, item.SourceReferenceId, StringComparison.OrdinalIgnoreCase))
                 {
                     return proFile;
@@ -4587,6 +4590,9 @@ namespace PelnoTia.Addin.Windows
                 {
                     return true;
                 }
+
+                if ((item.VariantId ?? "").StartsWith("pro_", StringComparison.OrdinalIgnoreCase))
+                    continue; // a "pro_" + id item is that one file, not any file of its package
 
                 if (!string.IsNullOrWhiteSpace(file.reference_id) &&
                     string.Equals(file.reference_id, item.SourceReferenceId, StringComparison.OrdinalIgnoreCase))
