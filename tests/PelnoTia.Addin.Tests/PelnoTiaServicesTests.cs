@@ -1,4 +1,5 @@
 using PelnoTia.Addin.Models;
+using PelnoTia.Addin.Modern.Services;
 using PelnoTia.Addin.Services;
 using Xunit;
 
@@ -29,6 +30,15 @@ public class PelnoTiaServicesTests
         var profile = await new SupabaseDataService().GetUserProfile(TestBackend.Ana, token);
         Assert.Equal(anaId, profile.id);
         Assert.Equal("Ana Souza", profile.full_name);
+    }
+
+    [Fact]
+    public async Task PackageUserIsReadBackAsHimself()
+    {
+        // MainPanel's login takes the current user's e-mail to find the profile that scopes packages and purchases.
+        var token = SignIn(Edu).Token;
+        var user = await new ModernAuthService().GetCurrentUserAsync(token);
+        Assert.Equal("Eduardo Reis", (await new SupabaseDataService().GetUserProfile(user.Email, token)).full_name);
     }
 
     [Fact]
