@@ -47,8 +47,8 @@ namespace Autodesk.Revit.DB
 
         public Document(string title) { Title = title; }
         public string Title { get; }
-        public bool IsModifiable { get; internal set; }
-        public IEnumerable<Element> Elements => _elements;
+        internal bool IsModifiable { get; set; }
+        internal IEnumerable<Element> Elements => _elements;
 
         public Units GetUnits() => _units.Copy();
         public void SetUnits(Units units) { CheckModifiable(); _units = units.Copy(); }
