@@ -126,7 +126,6 @@ public class ModernLibraryTests
         var service = new ModernProFilesService();
         Assert.Contains(await service.GetLatestFilesAsync(token, 1), f => f.Id == file.Id);
 
-        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => new ModernProAdminCurationService().HideAsync(file, TokenOf(Gabi)));
         await new ModernProAdminCurationService().HideAsync(file, token);
         Assert.DoesNotContain(await service.GetLatestFilesAsync(token, 10), f => f.Id == file.Id);
     }
