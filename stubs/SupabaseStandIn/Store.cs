@@ -66,6 +66,9 @@ public sealed partial class Store
             foreach (var o in seed["objects"]?.AsArray() ?? new JsonArray())
                 store.Objects[(string)o["path"]] = o["zip"] is JsonObject entries ? Zip(entries) : Encoding.UTF8.GetBytes((string)o["text"] ?? "");
         }
+        // Seed files merge: a user id or e-mail in two files would make one user act as (and share the grants of) another.
+        if (store.Users.GroupBy(u => u.Id).Concat(store.Users.GroupBy(u => u.Email.ToLowerInvariant())).FirstOrDefault(g => g.Count() > 1) is { } twice)
+            throw new InvalidDataException("Seed user given twice: " + twice.Key);
         return store;
     }
 
