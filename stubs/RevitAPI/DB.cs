@@ -29,7 +29,6 @@ namespace Autodesk.Revit.DB
 
     public class FamilySymbol : ElementType
     {
-        public Family Family { get; internal set; }
         public bool IsActive { get; private set; }
         public void Activate() { Document.CheckModifiable(); IsActive = true; }
     }
@@ -45,8 +44,7 @@ namespace Autodesk.Revit.DB
         private readonly List<Element> _elements = new List<Element>();
         private Units _units = new Units();
 
-        public Document(string title) { Title = title; }
-        public string Title { get; }
+        public Document(string title) { }
         internal bool IsModifiable { get; set; }
         internal IEnumerable<Element> Elements => _elements;
 
@@ -63,7 +61,7 @@ namespace Autodesk.Revit.DB
             string name = Path.GetFileNameWithoutExtension(filename);
             if (_elements.OfType<Family>().Any(f => f.Name == name)) return false;
             family = Add(new Family { Name = name });
-            family.SymbolIds.Add(Add(new FamilySymbol { Name = name, Family = family }).Id);
+            family.SymbolIds.Add(Add(new FamilySymbol { Name = name }).Id);
             return true;
         }
 
@@ -86,8 +84,7 @@ namespace Autodesk.Revit.DB
     public class Transaction : IDisposable
     {
         private readonly Document _document;
-        public Transaction(Document document, string name) { _document = document; Name = name; }
-        public string Name { get; }
+        public Transaction(Document document, string name) { _document = document; }
         public TransactionStatus Status { get; private set; }
 
         public TransactionStatus Start() { _document.IsModifiable = true; return Status = TransactionStatus.Started; }

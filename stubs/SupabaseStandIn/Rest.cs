@@ -1,6 +1,5 @@
 // Stand-in for PostgREST (not the real service): select, filters, or, order, limit/Range, upsert,
 // PATCH and DELETE over the in-memory tables, with row-level security as Store.Policies gives it.
-using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -8,7 +7,7 @@ namespace SupabaseStandIn;
 
 public static class Rest
 {
-    private static readonly HashSet<string> Reserved = new() { "select", "order", "limit", "offset", "on_conflict", "columns" };
+    private static readonly HashSet<string> Reserved = new() { "select", "order", "limit", "on_conflict" };
 
     public static IResult Handle(Store store, string table, HttpRequest request, JsonNode body)
     {
@@ -16,7 +15,7 @@ public static class Rest
             return Error(404, "42P01", $"relation \"public.{table}\" does not exist");
 
         StandInUser user = null;
-        var write = !HttpMethods.IsGet(request.Method) && !HttpMethods.IsHead(request.Method);
+        var write = !HttpMethods.IsGet(request.Method);
         var access = write ? policy.Write : policy.Read;
         if (access == Access.None)
             return Error(403, "42501", $"permission denied for table {table}");
@@ -119,11 +118,9 @@ public static class Rest
         return dot > 0 && Test(row[condition.Substring(0, dot)], condition.Substring(dot + 1));
     }
 
-    /// <summary>Tests a cell against "op.value" (eq, neq, is, like, ilike, in, gt, gte, lt, lte, with not. before it).</summary>
+    /// <summary>Tests a cell against "op.value" (eq, is, like).</summary>
     private static bool Test(JsonNode cell, string filter)
     {
-        if (filter.StartsWith("not."))
-            return !Test(cell, filter.Substring(4));
         var dot = filter.IndexOf('.');
         if (dot < 0)
             return false;
@@ -133,27 +130,14 @@ public static class Rest
         switch (op)
         {
             case "eq": return text != null && text == value;
-            case "neq": return text != null && text != value;
             case "is": return value == "null" ? text == null : text == value;
-            case "like": return text != null && Like(value, RegexOptions.None).IsMatch(text);
-            case "ilike": return text != null && Like(value, RegexOptions.IgnoreCase).IsMatch(text);
-            case "in": return text != null && SplitTopLevel(value.Trim('(', ')')).Select(v => v.Trim('"')).Contains(text);
-            case "gt": return text != null && Compare(cell, value) > 0;
-            case "gte": return text != null && Compare(cell, value) >= 0;
-            case "lt": return text != null && Compare(cell, value) < 0;
-            case "lte": return text != null && Compare(cell, value) <= 0;
+            case "like": return text != null && Like(value).IsMatch(text);
             default: return false;
         }
     }
 
-    private static Regex Like(string pattern, RegexOptions options) =>
-        new("^" + Regex.Escape(pattern).Replace("\\*", ".*").Replace("%", ".*") + "$", options | RegexOptions.Singleline);
-
-    private static int Compare(JsonNode cell, string value) =>
-        double.TryParse(Text(cell), NumberStyles.Float, CultureInfo.InvariantCulture, out var a) &&
-        double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var b)
-            ? a.CompareTo(b)
-            : string.CompareOrdinal(Text(cell), value);
+    private static Regex Like(string pattern) =>
+        new("^" + Regex.Escape(pattern).Replace("\\*", ".*").Replace("%", ".*") + "$", RegexOptions.Singleline);
 
     private static List<string> SplitTopLevel(string list)
     {
@@ -195,17 +179,17 @@ public static class Rest
             var parts = term.Split('.');
             var column = parts[0];
             var descending = parts.Contains("desc");
-            var nullsFirst = parts.Contains("nullsfirst") || (descending && !parts.Contains("nullslast"));
-            var comparer = Comparer<JsonNode>.Create((a, b) => CompareCells(a, b, nullsFirst, descending));
+            var comparer = Comparer<JsonNode>.Create((a, b) => CompareCells(a, b, descending));
             sorted = sorted == null ? rows.OrderBy(r => r[column], comparer) : sorted.ThenBy(r => r[column], comparer);
         }
         return sorted;
     }
 
-    private static int CompareCells(JsonNode a, JsonNode b, bool nullsFirst, bool descending)
+    /// <summary>PostgREST's default null order: nulls last ascending, first descending.</summary>
+    private static int CompareCells(JsonNode a, JsonNode b, bool descending)
     {
         if (a == null || b == null)
-            return a == b ? 0 : (a == null) == nullsFirst ? -1 : 1;
+            return a == b ? 0 : (a == null) == descending ? -1 : 1;
         var result = a is JsonValue va && b is JsonValue vb && va.TryGetValue<double>(out var da) && vb.TryGetValue<double>(out var db)
             ? da.CompareTo(db)
             : string.CompareOrdinal(Text(a), Text(b));
@@ -221,8 +205,6 @@ public static class Rest
             var from = int.Parse(match.Groups[1].Value);
             rows = rows.Skip(from).Take(int.Parse(match.Groups[2].Value) - from + 1);
         }
-        if (int.TryParse(request.Query["offset"], out var offset))
-            rows = rows.Skip(offset);
         if (int.TryParse(request.Query["limit"], out var limit))
             rows = rows.Take(limit);
         return rows;

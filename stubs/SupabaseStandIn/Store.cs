@@ -29,7 +29,7 @@ public sealed partial class Store
     private readonly Dictionary<string, (string Path, DateTimeOffset ExpiresAt)> _signedTokens = new();
     private readonly ConcurrentDictionary<string, int> _failedSignIns = new(StringComparer.OrdinalIgnoreCase);
 
-    public string AnonKey { get; set; } = Environment.GetEnvironmentVariable("REVITBLOCKS_SUPABASE_ANON_KEY") ?? "YOUR_SUPABASE_ANON_KEY";
+    public string AnonKey { get; } = Environment.GetEnvironmentVariable("REVITBLOCKS_SUPABASE_ANON_KEY") ?? "YOUR_SUPABASE_ANON_KEY";
     public List<StandInUser> Users { get; } = new();
     public Dictionary<string, List<JsonObject>> Tables { get; } = new();
     public Dictionary<string, byte[]> Objects { get; } = new();
@@ -44,7 +44,7 @@ public sealed partial class Store
         ["store_purchases"] = new(Access.Owner, Access.None, "user_id", "customer_email"),
         ["suite_product_registry"] = new(Access.Anon, Access.Admin),
     };
-    public TimeSpan AccessTokenLifetime { get; set; } = TimeSpan.FromHours(1);
+    public TimeSpan AccessTokenLifetime { get; } = TimeSpan.FromHours(1);
 
     /// <summary>Reads every seed file (*.json) of a folder: users, tables and storage objects.</summary>
     public static Store Load(string seedDirectory)

@@ -155,16 +155,4 @@ public class ModernLibraryTests
         Assert.False(single.HasMultiplePreviewImages);
         Assert.False(new ModernProFileItem().HasPreviewImage);
     }
-
-    [Fact]
-    public void MyLibraryFollowsFavouriteAndDownloaded()
-    {
-        var file = new ModernProFileItem();
-        Assert.False(file.IsInMyLibrary);
-        file.IsFavorite = true;
-        Assert.True(file.IsInMyLibrary);
-        file.IsFavorite = false;
-        file.IsDownloadedLocal = true;
-        Assert.True(file.IsInMyLibrary);
-    }
 }

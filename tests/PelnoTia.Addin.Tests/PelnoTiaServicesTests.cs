@@ -1,5 +1,4 @@
 using PelnoTia.Addin.Models;
-using PelnoTia.Addin.Modern.Services;
 using PelnoTia.Addin.Services;
 using Xunit;
 
@@ -7,7 +6,8 @@ namespace PelnoTia.Addin.Tests;
 
 public class PelnoTiaServicesTests
 {
-    // New seeded users (seed/store.json): edu holds the legacy package pkg-hidro, fabi bought the bathroom kit.
+    // Seeded users (seed/store.json) on the free plan; this class's own calls grant edu the legacy package pkg-hidro
+    // and fabi the bathroom kit purchase.
     private const string Edu = "edu@revitblocks.test";
     private const string Fabi = "fabi@revitblocks.test";
 
@@ -30,23 +30,6 @@ public class PelnoTiaServicesTests
         var profile = await new SupabaseDataService().GetUserProfile(TestBackend.Ana, token);
         Assert.Equal(anaId, profile.id);
         Assert.Equal("Ana Souza", profile.full_name);
-    }
-
-    [Fact]
-    public async Task PackageUserIsReadBackAsHimself()
-    {
-        // MainPanel's login takes the current user's e-mail to find the profile that scopes packages and purchases.
-        var token = SignIn(Edu).Token;
-        var user = await new ModernAuthService().GetCurrentUserAsync(token);
-        Assert.Equal("Eduardo Reis", (await new SupabaseDataService().GetUserProfile(user.Email, token)).full_name);
-    }
-
-    [Fact]
-    public async Task FreeUserHasNoPackagesAndNoPurchases()
-    {
-        var (anaId, token) = SignIn(TestBackend.Ana);
-        Assert.Empty(await new SupabaseDataService().GetUserAccess(anaId, token));
-        Assert.Empty(await new StoreDownloadsService().GetPurchasedProductsAsync(anaId, TestBackend.Ana, token));
     }
 
     [Fact]

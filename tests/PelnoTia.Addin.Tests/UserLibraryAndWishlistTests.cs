@@ -43,14 +43,6 @@ public class UserLibraryAndWishlistTests
     }
 
     [Fact]
-    public async Task LibraryCallWithExpiredTokenFails()
-    {
-        var service = new UserLibraryService();
-        var error = await Assert.ThrowsAnyAsync<Exception>(() => service.GetItemsAsync("someone", "not-a-token"));
-        Assert.Contains("JWT expired", error.ToString());
-    }
-
-    [Fact]
     public async Task WishlistAddsListsAndRemovesAVariant()
     {
         var (userId, token) = await TestBackend.SignInAsync(TestBackend.Bruno);

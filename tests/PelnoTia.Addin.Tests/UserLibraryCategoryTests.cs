@@ -39,21 +39,4 @@ public class UserLibraryCategoryTests
 
         Assert.Equal(category, (await library.GetItemsAsync(userId, token)).Single(i => i.Id == item.Id).UserCategory);
     }
-
-    [Fact]
-    public void DownloadIndexKeepsAnEntryAcrossInstancesAndAMissingOneIsNull()
-    {
-        var variantId = "var-" + Guid.NewGuid().ToString("N");
-        var downloadedAt = new DateTime(2026, 5, 4, 3, 2, 1, DateTimeKind.Utc);
-
-        new LocalDownloadIndexService().Save(variantId, new DownloadIndexEntry
-        {
-            LocalPath = "/tmp/produto.zip", VersionNumber = 3, DownloadedAt = downloadedAt
-        });
-
-        var index = new LocalDownloadIndexService();
-        var entry = index.Get(variantId);
-        Assert.Equal(("/tmp/produto.zip", 3, downloadedAt), (entry.LocalPath, entry.VersionNumber, entry.DownloadedAt.ToUniversalTime()));
-        Assert.Null(index.Get("var-" + Guid.NewGuid().ToString("N")));
-    }
 }

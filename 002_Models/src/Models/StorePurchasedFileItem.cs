@@ -6,7 +6,6 @@ namespace PelnoTia.Addin.Models
 {
     public class StorePurchasedFileItem : INotifyPropertyChanged
     {
-        public string Id { get; set; }
         public string ProductId { get; set; }
         public string VariantId { get; set; }
         public string Title { get; set; }

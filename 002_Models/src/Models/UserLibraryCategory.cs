@@ -5,9 +5,6 @@ namespace PelnoTia.Addin.Models
     [DataContract]
     public class UserLibraryCategory
     {
-        [DataMember(Name = "id", EmitDefaultValue = false)]
-        public string Id { get; set; }
-
         [DataMember(Name = "user_id")]
         public string UserId { get; set; }
 

@@ -21,7 +21,7 @@ namespace PelnoTia.Addin.Services
 
         public async Task<List<StorePurchasedFileItem>> GetPurchasedProductsAsync(string userId, string email, string accessToken)
         {
-            var url = BaseUrl + "/rest/v1/store_purchases?select=id,product_id,variant_id,title,price_text,image_url,version_number" +
+            var url = BaseUrl + "/rest/v1/store_purchases?select=product_id,variant_id,title,price_text,image_url,version_number" +
                 "&or=(user_id.eq." + Uri.EscapeDataString(userId ?? "") + ",customer_email.eq." + Uri.EscapeDataString(email ?? "") + ")";
 
             using (var client = new HttpClient())
@@ -47,7 +47,6 @@ namespace PelnoTia.Addin.Services
                 {
                     result.Add(new StorePurchasedFileItem
                     {
-                        Id = r.id,
                         ProductId = r.product_id,
                         VariantId = r.variant_id,
                         Title = r.title,
@@ -95,7 +94,6 @@ namespace PelnoTia.Addin.Services
         [DataContract]
         private class PurchaseDto
         {
-            [DataMember(Name = "id")] public string id { get; set; }
             [DataMember(Name = "product_id")] public string product_id { get; set; }
             [DataMember(Name = "variant_id")] public string variant_id { get; set; }
             [DataMember(Name = "title")] public string title { get; set; }

@@ -17,7 +17,7 @@ namespace PelnoTia.Addin.Services
 
         public async Task<List<UserLibraryCategory>> GetCategoriesAsync(string userId, string accessToken)
         {
-            var url = BaseUrl + "/rest/v1/user_library_categories?select=id,user_id,name&order=name.asc&user_id=eq." +
+            var url = BaseUrl + "/rest/v1/user_library_categories?select=user_id,name&order=name.asc&user_id=eq." +
                 Uri.EscapeDataString(userId);
 
             using (var client = CreateClient(accessToken))

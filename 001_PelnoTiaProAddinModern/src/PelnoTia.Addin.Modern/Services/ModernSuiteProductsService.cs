@@ -23,7 +23,7 @@ namespace PelnoTia.Addin.Modern.Services
                 new ModernSuiteProductItem { ProductKey = "revitblocks-families", DisplayName = "Biblioteca PRO", IsInstalled = true, InstalledVersion = ModernAppInfo.InstalledModernVersion },
                 new ModernSuiteProductItem { ProductKey = "revitblocks-textures", DisplayName = "Texturas PRO", IsInstalled = IsTexturesProInstalled() },
                 new ModernSuiteProductItem { ProductKey = "revitblocks-store", DisplayName = "Loja RevitBlocks", IsComingSoon = true },
-                new ModernSuiteProductItem { ProductKey = "cadblocks-autocad", DisplayName = "CADBlocks para AutoCAD", IsComingSoon = true, IsInstalled = HasAutodeskEntry("ApplicationPlugins", "CADBlocks*.bundle") }
+                new ModernSuiteProductItem { ProductKey = "cadblocks-autocad", DisplayName = "CADBlocks para AutoCAD", IsComingSoon = true }
             };
             products.ForEach(Describe);
             return products;
