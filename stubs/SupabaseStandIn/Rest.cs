@@ -7,6 +7,9 @@ namespace SupabaseStandIn;
 
 public static class Rest
 {
+    /// <summary>Seed values name the stand-in's own address (image and installer URLs) with this; reads give the request's host.</summary>
+    private const string BaseUrlPlaceholder = "{base_url}";
+
     private static readonly HashSet<string> Reserved = new() { "select", "order", "limit", "on_conflict" };
 
     public static IResult Handle(Store store, string table, HttpRequest request, JsonNode body)
@@ -33,7 +36,7 @@ public static class Rest
             var representation = request.Headers["Prefer"].ToString().Contains("return=representation");
 
             if (HttpMethods.IsGet(request.Method))
-                return Select(Page(Order(matching, request.Query["order"]), request), request.Query["select"]);
+                return Select(Page(Order(matching, request.Query["order"]), request), request.Query["select"], $"{request.Scheme}://{request.Host}");
 
             if (HttpMethods.IsPost(request.Method))
             {
@@ -210,7 +213,7 @@ public static class Rest
         return rows;
     }
 
-    private static IResult Select(IEnumerable<JsonObject> rows, string select)
+    private static IResult Select(IEnumerable<JsonObject> rows, string select, string baseUrl)
     {
         var columns = string.IsNullOrWhiteSpace(select) || select == "*" ? null : select.Split(',').Select(c => c.Trim()).ToList();
         var result = new JsonArray();
@@ -226,7 +229,7 @@ public static class Rest
                 picked[column] = row[column]?.DeepClone();
             result.Add(picked);
         }
-        return Results.Json(result);
+        return Results.Content(result.ToJsonString().Replace(BaseUrlPlaceholder, baseUrl), "application/json");
     }
 
     public static IResult Error(int status, string code, string message) =>

@@ -68,6 +68,10 @@ public static class StandInServer
             store.ReadSignedObject(path, token) is { } bytes
                 ? Results.File(bytes, "application/octet-stream", Path.GetFileName(path))
                 : Results.Json(new { statusCode = "400", error = "InvalidJWT", message = "invalid signature" }, statusCode: 400));
+        app.MapGet("/storage/v1/object/public/{**path}", (string path) =>
+            store.ReadPublicObject(path) is { } bytes
+                ? Results.File(bytes, "application/octet-stream", Path.GetFileName(path))
+                : Results.Json(new { statusCode = "404", error = "not_found", message = "Object not found" }, statusCode: 404));
     }
 
     /// <summary>Resolves the bearer token; returns a 401 result when it is missing, unknown or expired.</summary>

@@ -33,6 +33,8 @@ public sealed partial class Store
     public List<StandInUser> Users { get; } = new();
     public Dictionary<string, List<JsonObject>> Tables { get; } = new();
     public Dictionary<string, byte[]> Objects { get; } = new();
+    /// <summary>Buckets whose objects anyone may read at /storage/v1/object/public/&lt;bucket&gt;/&lt;path&gt;.</summary>
+    public HashSet<string> PublicBuckets { get; } = new();
     public Dictionary<string, TablePolicy> Policies { get; } = new()
     {
         ["revitblocks_pro_files"] = new(Access.Signed, Access.Admin),
@@ -46,7 +48,7 @@ public sealed partial class Store
     };
     public TimeSpan AccessTokenLifetime { get; } = TimeSpan.FromHours(1);
 
-    /// <summary>Reads every seed file (*.json) of a folder: users, tables and storage objects.</summary>
+    /// <summary>Reads every seed file (*.json) of a folder: users, tables, public buckets and storage objects.</summary>
     public static Store Load(string seedDirectory)
     {
         var store = new Store();
@@ -63,8 +65,12 @@ public sealed partial class Store
                 });
             foreach (var (name, rows) in seed["tables"]?.AsObject() ?? new JsonObject())
                 store.Table(name).AddRange(rows!.AsArray().Select(r => r!.DeepClone().AsObject()));
+            foreach (var bucket in seed["public_buckets"]?.AsArray() ?? new JsonArray())
+                store.PublicBuckets.Add((string)bucket);
             foreach (var o in seed["objects"]?.AsArray() ?? new JsonArray())
-                store.Objects[(string)o["path"]] = o["zip"] is JsonObject entries ? Zip(entries) : Encoding.UTF8.GetBytes((string)o["text"] ?? "");
+                store.Objects[(string)o["path"]] = o["zip"] is JsonObject entries ? Zip(entries)
+                    : o["base64"] != null ? Convert.FromBase64String((string)o["base64"])
+                    : Encoding.UTF8.GetBytes((string)o["text"] ?? "");
         }
         // Seed files merge: a user id or e-mail in two files would make one user act as (and share the grants of) another.
         if (store.Users.GroupBy(u => u.Id).Concat(store.Users.GroupBy(u => u.Email.ToLowerInvariant())).FirstOrDefault(g => g.Count() > 1) is { } twice)
@@ -167,6 +173,9 @@ public sealed partial class Store
                 ? bytes
                 : null;
     }
+
+    public byte[] ReadPublicObject(string path) =>
+        PublicBuckets.Contains(path.Split('/')[0]) && Objects.TryGetValue(path, out var bytes) ? bytes : null;
 
     private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
 }

@@ -113,15 +113,26 @@ public class CatalogAuditTests
     {
         string root = UseCatalog($"A,Portas,t.png,{Hash}");
         Directory.Delete(CatalogToolsValidationAuditService.CatalogThumbnailsDirectory, true);
-        Assert.Equal(-1, CatalogToolsValidationAuditService.BuildDashboardSnapshot().MissingThumbnails);
+        CatalogAuditDashboardSnapshot offline = CatalogToolsValidationAuditService.BuildDashboardSnapshot();
+        Assert.Equal(-1, offline.MissingThumbnails);
+        AssertUnknownCountsAreNeitherScoredAsNoFaultsNorRecorded(offline);
 
         CatalogToolsValidationAuditService.PublicationReportsDirectory = Path.Combine(root, "nao-existe");
         CatalogAuditDashboardSnapshot s = CatalogToolsValidationAuditService.BuildDashboardSnapshot();
 
         Assert.Equal((-1, (int?)null), (s.TotalFamilies, s.InvalidHashes));
+        AssertUnknownCountsAreNeitherScoredAsNoFaultsNorRecorded(s);
         Assert.StartsWith("Catálogo não encontrado:", CatalogToolsValidationAuditService.ExportDetailCsvFiles(Path.Combine(root, "export")));
         Assert.Contains("(não encontrado)", CatalogToolsValidationAuditService.BuildFullAudit());
         Assert.Empty(CatalogToolsValidationAuditService.BuildMaintenanceWorkQueue());
         Assert.False(Directory.Exists(Path.Combine(root, "export")));
+
+        static void AssertUnknownCountsAreNeitherScoredAsNoFaultsNorRecorded(CatalogAuditDashboardSnapshot s)
+        {
+            CatalogMaintenancePrioritySnapshot p = CatalogToolsValidationAuditService.BuildMaintenancePrioritySnapshot(s);
+            Assert.Equal(("Crítico", 0), (p.HealthStatus, p.OverallScore));
+            Assert.Empty(CatalogToolsValidationAuditService.SaveAuditSnapshot(s, p, "r.txt"));
+            Assert.Empty(CatalogToolsValidationAuditService.LoadAuditHistory());
+        }
     }
 }

@@ -29,6 +29,11 @@ public class HubTests
     [Fact]
     public async Task RegistryMergeGivesFamiliesItsVersionUpdateStateAndOnlyAbsoluteInstallerLinks()
     {
+        // As seeded, the families and textures installers are links that download.
+        var seeded = (await new ModernSuiteProductsService().GetProductsAsync()).Take(2).ToList();
+        using var client = new HttpClient();
+        foreach (var product in seeded)
+            Assert.True(product.CanDownloadInstaller && (await client.GetAsync(product.InstallerUrl)).IsSuccessStatusCode, product.ProductKey);
         async Task<ModernSuiteProductItem> FamiliesWithRow(string version, string installerUrl)
         {
             lock (TestBackend.Store.Sync)
@@ -59,7 +64,7 @@ public class HubTests
         }
         finally
         {
-            await FamiliesWithRow("0.9.90", "https://downloads.revitblocks.test/RevitBlocksPro-Setup-0.9.90.exe");
+            await FamiliesWithRow("0.9.90", seeded[0].InstallerUrl);
         }
     }
 

@@ -51,6 +51,9 @@ public class ModernLibraryTests
         var cadeiras = children[0];
         var cadeirasFiles = await service.GetFilesByNavigationNodeAsync(token, cadeiras);
         Assert.Equal(new[] { "f0000001", "f0000002", "f0000004" }, cadeirasFiles.Select(f => f.Id.Substring(0, 8)));
+        Assert.True(cadeirasFiles[0].HasMultiplePreviewImages);
+        using var client = new HttpClient();
+        Assert.True((await client.GetAsync(cadeirasFiles[0].CurrentPreviewImageUrl)).IsSuccessStatusCode);
 
         var escritorio = (await service.GetChildNodesAsync(token, cadeiras)).Single(n => n.Title == "Escritorio");
         var found = service.SearchCachedFiles(escritorio, new List<string> { "CADEIRA" }, s => s.ToUpperInvariant());

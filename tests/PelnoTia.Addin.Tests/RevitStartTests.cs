@@ -24,6 +24,22 @@ public class RevitStartTests
         return command.Execute(new ExternalCommandData { Application = app }, ref message, new ElementSet());
     }
 
+    private static string ConsoleOutput(Action action)
+    {
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        return output.ToString();
+    }
+
 
     [Fact]
     public void StartupBuildsTabButtonsAndPaneOnceAndToggleShowsAndHidesThePane()
@@ -79,11 +95,11 @@ public class RevitStartTests
         var handler = new RevitFamilyLoadHandler();
         var externalEvent = ExternalEvent.Create(handler);
         var messages = new List<string>();
-        handler.StatusMessageCallback = messages.Add;
         var rfa = NewRfa("Cadeira");
 
         for (int i = 0; i < 2; i++)
         {
+            handler.StatusMessageCallback = messages.Add;
             Assert.True(handler.TryBeginInsertRequest(rfa, "file-1", "token"));
             Assert.False(handler.TryBeginInsertRequest(NewRfa("Sofa"), "file-2", "token"));
             Assert.Equal(ExternalEventRequest.Accepted, externalEvent.Raise());
@@ -95,6 +111,13 @@ public class RevitStartTests
         Assert.Equal("Cadeira", family.Name);
         Assert.Equal(new[] { "Cadeira", "Cadeira" }, app.ActiveUIDocument.PlacementRequests.Select(t => t.Name));
         Assert.Equal(new[] { ModernLocalization.FamilyInsertStarted, ModernLocalization.FamilyInsertStarted }, messages);
+
+        // A later request set without a callback (MainPanel, PelnoTia window) reports its failure by TaskDialog.
+        handler.PendingRequest = new RevitInsertRequest { FilePath = rfa, FileTitle = "Cadeira" };
+        externalEvent.Raise();
+        Assert.Contains("RevitBlocks Pro: " + ModernLocalization.FamilyInsertNoActiveDocument,
+            ConsoleOutput(() => ExternalEvent.RunRaised(new UIApplication())));
+        Assert.Equal(2, messages.Count);
     }
 
     [Fact]
@@ -116,17 +139,7 @@ public class RevitStartTests
     [Fact]
     public void OpenTexturesWithoutTheTexturesAddinSaysItIsNotFound()
     {
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            Assert.Equal(Result.Succeeded, Run(new PelnoTia.Addin.Modern.Commands.OpenTexturesCommand(), OpenProject()));
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        Assert.Contains("Texturas PRO: " + ModernLocalization.TexturesNotFoundMessage, output.ToString());
+        var output = ConsoleOutput(() => Assert.Equal(Result.Succeeded, Run(new PelnoTia.Addin.Modern.Commands.OpenTexturesCommand(), OpenProject())));
+        Assert.Contains("Texturas PRO: " + ModernLocalization.TexturesNotFoundMessage, output);
     }
 }

@@ -11,6 +11,7 @@ namespace PelnoTia.Addin.Services
     {
         public string FilePath { get; set; }
         public string FileTitle { get; set; }
+        public Action<string> StatusMessageCallback { get; set; }
     }
 
     /// <summary>
@@ -20,6 +21,7 @@ namespace PelnoTia.Addin.Services
     public class RevitFamilyLoadHandler : IExternalEventHandler
     {
         public RevitInsertRequest PendingRequest { get; set; }
+        /// <summary>For the next TryBeginInsertRequest only: requests set without one report failures by TaskDialog.</summary>
         public Action<string> StatusMessageCallback { get; set; }
         public TimeSpan PendingRequestMaxAge { get; } = TimeSpan.FromSeconds(30);
         public bool HasPendingRequest => PendingRequest != null;
@@ -27,8 +29,10 @@ namespace PelnoTia.Addin.Services
 
         public bool TryBeginInsertRequest(string filePath, string fileId, string accessToken)
         {
+            var callback = StatusMessageCallback;
+            StatusMessageCallback = null;
             if (HasPendingRequest) return false;
-            PendingRequest = new RevitInsertRequest { FilePath = filePath, FileTitle = Path.GetFileNameWithoutExtension(filePath) };
+            PendingRequest = new RevitInsertRequest { FilePath = filePath, FileTitle = Path.GetFileNameWithoutExtension(filePath), StatusMessageCallback = callback };
             return true;
         }
 
@@ -42,7 +46,7 @@ namespace PelnoTia.Addin.Services
             try
             {
                 var uiDocument = app.ActiveUIDocument;
-                if (uiDocument == null) { Report(ModernLocalization.FamilyInsertNoActiveDocument, true); return; }
+                if (uiDocument == null) { Report(request, ModernLocalization.FamilyInsertNoActiveDocument, true); return; }
 
                 var document = uiDocument.Document;
                 string familyName = Path.GetFileNameWithoutExtension(request.FilePath);
@@ -59,24 +63,24 @@ namespace PelnoTia.Addin.Services
                     transaction.Commit();
                 }
 
-                if (family == null) { Report(ModernLocalization.FamilyInsertGenericFailed, true); return; }
-                if (symbol == null) { Report(ModernLocalization.FamilyInsertNoSymbol, true); return; }
+                if (family == null) { Report(request, ModernLocalization.FamilyInsertGenericFailed, true); return; }
+                if (symbol == null) { Report(request, ModernLocalization.FamilyInsertNoSymbol, true); return; }
 
                 try { uiDocument.PostRequestForElementTypePlacement(symbol); }
-                catch { Report(ModernLocalization.FamilyInsertNoAutomaticCommand, true); return; }
-                Report(ModernLocalization.FamilyInsertStarted, false);
+                catch { Report(request, ModernLocalization.FamilyInsertNoAutomaticCommand, true); return; }
+                Report(request, ModernLocalization.FamilyInsertStarted, false);
             }
             catch
             {
-                Report(ModernLocalization.FamilyInsertGenericFailed, true);
+                Report(request, ModernLocalization.FamilyInsertGenericFailed, true);
             }
         }
 
         public string GetName() => "RevitBlocks Pro - Inserir família";
 
-        private void Report(string message, bool failed)
+        private static void Report(RevitInsertRequest request, string message, bool failed)
         {
-            if (StatusMessageCallback != null) StatusMessageCallback(message);
+            if (request.StatusMessageCallback != null) request.StatusMessageCallback(message);
             else if (failed) TaskDialog.Show("RevitBlocks Pro", message);
         }
     }

@@ -99,13 +99,15 @@ namespace PelnoTia.Addin.Modern.Services
             }.Where(f => f.Quantity > 0).OrderByDescending(f => f.Quantity).ToList();
         }
 
-        // 100 minus the faults' share of the catalog; 0 when the catalog can't be read.
-        private static int Score(int totalFamilies, int faults)
+        // 100 minus the faults' share of the catalog; 0 when the catalog or the thumbnails folder can't be read.
+        private static int Score(CatalogAuditDashboardSnapshot s, int faults)
         {
-            if (totalFamilies < 0) return 0;
-            if (totalFamilies == 0) return 100;
-            return Math.Max(0, 100 - (int)Math.Round(100.0 * faults / totalFamilies));
+            if (HasUnknownCounts(s)) return 0;
+            if (s.TotalFamilies == 0) return 100;
+            return Math.Max(0, 100 - (int)Math.Round(100.0 * faults / s.TotalFamilies));
         }
+
+        private static bool HasUnknownCounts(CatalogAuditDashboardSnapshot s) => s.TotalFamilies < 0 || s.MissingThumbnails < 0;
 
         private static int FaultCount(CatalogAuditDashboardSnapshot s) => Faults(s).Sum(f => f.Quantity);
 
@@ -123,7 +125,7 @@ namespace PelnoTia.Addin.Modern.Services
 
         public static CatalogMaintenancePrioritySnapshot BuildMaintenancePrioritySnapshot(CatalogAuditDashboardSnapshot s)
         {
-            int score = Score(s.TotalFamilies, FaultCount(s));
+            int score = Score(s, FaultCount(s));
             var snapshot = new CatalogMaintenancePrioritySnapshot
             {
                 HealthStatus = new[] { "Saudável", "Atenção", "Crítico" }[StatusIndex(score)],
@@ -175,10 +177,10 @@ namespace PelnoTia.Addin.Modern.Services
         public static List<CatalogMaintenanceSimulationSnapshot> BuildMaintenanceSimulation(CatalogAuditDashboardSnapshot s)
         {
             int faults = FaultCount(s);
-            int score = Score(s.TotalFamilies, faults);
+            int score = Score(s, faults);
             return Faults(s).Select(f =>
             {
-                int after = Score(s.TotalFamilies, faults - f.Quantity);
+                int after = Score(s, faults - f.Quantity);
                 return new CatalogMaintenanceSimulationSnapshot
                 {
                     OperationName = f.Operation,
@@ -212,6 +214,8 @@ namespace PelnoTia.Addin.Modern.Services
             string reportPath)
         {
             List<CatalogAuditHistoryEntry> history = LoadAuditHistory();
+            // An audit with unknown counts isn't recorded: the history and trend compare only what was read.
+            if (HasUnknownCounts(s)) return history;
             history.Add(new CatalogAuditHistoryEntry
             {
                 DateTime = DateTime.Now,
