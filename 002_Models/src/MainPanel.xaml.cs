@@ -325,7 +325,7 @@ namespace PelnoTia.Addin
         private async void LoginButton_Click(object sender, RoutedEventArgs e)
         {
             var email = EmailTextBox.Text?.Trim() ?? string.Empty;
-            var password = PasswordTextBox.Password?.Trim() ?? string.Empty;
+            var password = PasswordTextBox.Password ?? string.Empty;
 
             if (string.IsNullOrWhiteSpace(email))
             {
@@ -466,9 +466,11 @@ namespace PelnoTia.Addin
 
                 await LoadUserAccessStateAsync(savedSession, _currentUserEmail);
             }
-            catch
+            catch (Exception ex)
             {
-                ResetSessionState();
+                var offline = ex is System.Net.Http.HttpRequestException || ex is TaskCanceledException;
+                ResetSessionState(!offline);
+                if (offline) ShowMainToast("Não foi possível restaurar a sessão: " + ex.Message, "warning");
             }
         }
 
@@ -487,6 +489,7 @@ namespace PelnoTia.Addin
             _currentUserId = profile.id;
 
             await LoadPurchasedStoreFilesAsync();
+            if (_currentSession == null) throw new Exception("Sessão expirada. Faça login novamente.");
 
             var planAccess = await LoadPlanStatusAsync(session.AccessToken);
             List<ProFileItem> catalogFiles = null;
@@ -1014,9 +1017,9 @@ namespace PelnoTia.Addin
             return displayName + "\n" + displayEmail + "\nPacote legado: " + referenceId + "\nArquivos legados: " + fileCount;
         }
 
-        private void ResetSessionState()
+        private void ResetSessionState(bool clearSavedSession = true)
         {
-            _authService.Logout();
+            if (clearSavedSession) _authService.Logout();
             _currentSession = null;
             _currentUserId = null;
             _isAuthenticated = false;
@@ -1034,8 +1037,7 @@ namespace PelnoTia.Addin
                 || ContainsIgnoreCase(text, "invalid JWT")
                 || ContainsIgnoreCase(text, "user not authenticated")
                 || ContainsIgnoreCase(text, "usuário não autenticado")
-                || ContainsIgnoreCase(text, "401")
-                || ContainsIgnoreCase(text, "403")
+                || System.Text.RegularExpressions.Regex.IsMatch(ex?.Message ?? "", @"\b40[13]\b")
                 || ContainsIgnoreCase(text, "Unauthorized")
                 || ContainsIgnoreCase(text, "Forbidden");
         }

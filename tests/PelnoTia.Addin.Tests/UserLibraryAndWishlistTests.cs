@@ -31,6 +31,10 @@ public class UserLibraryAndWishlistTests
         Assert.True(item.IsInLibrary);
         Assert.False(item.IsFavorite);
 
+        await service.UpdateItemCategoryAsync(item.Id, "Sala", anaToken);
+        await service.UpsertItemAsync(anaId, anaToken, product, isFavorite: true, isInLibrary: true);
+        Assert.Equal("Sala", (await service.GetItemsAsync(anaId, anaToken)).Single(i => i.Id == item.Id).UserCategory);
+
         await service.UpdateItemFavoriteAsync(item.Id, true, anaToken);
         Assert.True((await service.GetItemsAsync(anaId, anaToken)).Single(i => i.Id == item.Id).IsFavorite);
 

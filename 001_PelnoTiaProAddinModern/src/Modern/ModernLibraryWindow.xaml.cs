@@ -918,6 +918,7 @@ namespace PelnoTia.Addin.Modern
 				return;
 			}
 
+			bool insertRequested = false;
 			try
 			{
 				file.IsInserting = true;
@@ -939,6 +940,7 @@ namespace PelnoTia.Addin.Modern
 
 				ModernTelemetryService.TrackAsync("family_inserted", _accessToken, file.Id, "family");
 				ScheduleInsertRequestTimeout(file, localPath);
+				insertRequested = true;
 
 				LibraryStatusText.Text = PelnoTia.Addin.Modern.Localization.ModernLocalization.FormatText(PelnoTia.Addin.Modern.Localization.ModernLocalization.LibraryInsertRequestedFormat, Path.GetFileName(localPath));
 			}
@@ -953,7 +955,7 @@ namespace PelnoTia.Addin.Modern
 			}
 			finally
 			{
-				file.IsInserting = false;
+				file.IsInserting = insertRequested;
 				RefreshProFilesList();
 			}
 		}
@@ -1596,6 +1598,7 @@ namespace PelnoTia.Addin.Modern
 			ItemDetailsOverlay.DataContext = file;
 			ItemDetailsOverlay.Visibility = Visibility.Visible;
 			RefreshDetailsModalState();
+			SyncAdminCurationFields(file);
 			RestartDetailsPreviewTimer();
 		}
 
@@ -1627,7 +1630,6 @@ namespace PelnoTia.Addin.Modern
 			bool hasPreviewImage = _selectedDetailsFile.HasPreviewImage;
 			DetailPreviewImage.Visibility = hasPreviewImage ? Visibility.Visible : Visibility.Collapsed;
 			DetailNoPreviewPanel.Visibility = hasPreviewImage ? Visibility.Collapsed : Visibility.Visible;
-			SyncAdminCurationFields(_selectedDetailsFile);
 			UpdateDetailsPreviewTimer();
 		}
 
@@ -1707,6 +1709,10 @@ namespace PelnoTia.Addin.Modern
 				AdminPackageComboBox.SelectedItem = null;
 				AdminPackageComboBox.Text = string.Empty;
 			}
+			catch (Exception ex)
+			{
+				SetAdminCurationFeedback("Não foi possível carregar as subcategorias: " + ex.Message, true);
+			}
 			finally
 			{
 				_isSyncingAdminCurationFields = false;
@@ -1731,6 +1737,10 @@ namespace PelnoTia.Addin.Modern
 				AdminPackageComboBox.ItemsSource = packages;
 				AdminPackageComboBox.SelectedItem = null;
 				AdminPackageComboBox.Text = string.Empty;
+			}
+			catch (Exception ex)
+			{
+				SetAdminCurationFeedback("Não foi possível carregar os pacotes: " + ex.Message, true);
 			}
 			finally
 			{

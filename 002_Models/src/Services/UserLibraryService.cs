@@ -61,6 +61,7 @@ namespace PelnoTia.Addin.Services
 
         public async Task UpsertItemAsync(string userId, string accessToken, StoreProductItem product, bool isFavorite, bool isInLibrary)
         {
+            var existing = (await GetItemsAsync(userId, accessToken)).Find(i => i.VariantId == product.VariantId);
             var dto = new UserLibraryItemDto
             {
                 user_id = userId,
@@ -72,7 +73,7 @@ namespace PelnoTia.Addin.Services
                 source_type = "store",
                 source_reference_id = product.VariantId,
                 is_favorite = isFavorite,
-                user_category = "Sem categoria",
+                user_category = !string.IsNullOrWhiteSpace(existing?.UserCategory) ? existing.UserCategory : "Sem categoria",
                 is_in_library = isInLibrary
             };
 

@@ -23,7 +23,16 @@ namespace PelnoTia.Addin.Services
             if (Directory.Exists(extractPath))
                 return extractPath;
 
-            ZipFile.ExtractToDirectory(zipFilePath, extractPath);
+            try
+            {
+                ZipFile.ExtractToDirectory(zipFilePath, extractPath);
+            }
+            catch
+            {
+                if (Directory.Exists(extractPath))
+                    Directory.Delete(extractPath, true);
+                throw;
+            }
 
             return extractPath;
         }

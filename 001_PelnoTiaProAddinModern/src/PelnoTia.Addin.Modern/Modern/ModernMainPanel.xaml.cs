@@ -476,6 +476,16 @@ namespace PelnoTia.Addin.Modern
                 _sessionStore.Save(session, _currentUserEmail);
                 StatusText.Text = ModernLocalization.FormatText(ModernLocalization.MainPanelSessionRestoredFormat, DateTime.Now.ToString("HH:mm:ss"));
             }
+            catch (HttpRequestException)
+            {
+                ClearSessionState(false);
+                StatusText.Text = ModernLocalization.MainPanelNetworkUnavailable;
+            }
+            catch (TaskCanceledException)
+            {
+                ClearSessionState(false);
+                StatusText.Text = ModernLocalization.MainPanelConnectionTimeout;
+            }
             catch
             {
                 ClearSessionState(true);

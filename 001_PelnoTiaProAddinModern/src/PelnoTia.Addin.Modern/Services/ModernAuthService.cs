@@ -79,7 +79,8 @@ namespace PelnoTia.Addin.Modern.Services
                     var raw = await response.Content.ReadAsStringAsync();
                     if (!response.IsSuccessStatusCode)
                     {
-                        var error = JsonSerializer.Deserialize<AuthError>(raw);
+                        AuthError error = null;
+                        try { error = JsonSerializer.Deserialize<AuthError>(raw); } catch (JsonException) { }
                         throw new ModernAuthException(error?.ErrorCode ?? "http_" + (int)response.StatusCode, error?.Msg ?? error?.Message ?? raw);
                     }
 

@@ -132,7 +132,7 @@ namespace PelnoTia.Addin.Modern.Services {
                 if(payload == null)
                     throw new Exception(ModernLocalization.LibraryDownloadFailed);
 
-                LastFreeQuotaLabel = FormatFreeQuotaLabel(payload.Quota);
+                if(payload.Quota != null) LastFreeQuotaLabel = FormatFreeQuotaLabel(payload.Quota);
 
                 if(!string.IsNullOrWhiteSpace(payload.SignedUrl)) return payload.SignedUrl;
                 if(!string.IsNullOrWhiteSpace(payload.DownloadUrl)) return payload.DownloadUrl;

@@ -135,7 +135,7 @@ namespace PelnoTia.Addin.Modern.Services
                 {
                     return await GetFilesWithMetadataFallbackAsync(accessToken, (includeMetadata, includeIsometricThumbnails) => $"{ModernProLibraryService.SupabaseUrl}/rest/v1/revitblocks_pro_files?is_active=eq.true&catalog_status=eq.active{BuildTaxonomyPathScopeFilter(node.TaxonomyFilterValue)}&select={BuildSelect(true, includeMetadata, includeIsometricThumbnails)}&order=sort_order.asc");
                 }
-                catch (Exception)
+                catch (Exception ex) when (!(ex is UnauthorizedAccessException || ex is HttpRequestException || ex is TaskCanceledException))
                 {
                     _taxonomyPathAvailable = false;
                 }
@@ -697,7 +697,9 @@ namespace PelnoTia.Addin.Modern.Services
                 "thumbnail_url",
                 "category",
                 "subcategory",
-                "package_group"
+                "package_group",
+                "file_name",
+                "tags"
             }.ToList();
 
             if (includeIsometricThumbnails)

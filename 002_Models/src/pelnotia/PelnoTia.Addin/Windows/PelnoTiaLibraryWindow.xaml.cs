@@ -87,6 +87,7 @@ namespace PelnoTia.Addin.Windows
         private ProNavigationLevel _proNavigationLevel = ProNavigationLevel.Category;
 
         private readonly HashSet<string> _selectedLibraryItemIds = new HashSet<string>();
+        private int _toastVersion;
 
         private DateTime _lastUpgradePromptAt = DateTime.MinValue;
 
@@ -186,6 +187,7 @@ namespace PelnoTia.Addin.Windows
             }
             catch (Exception ex)
             {
+                product.IsFavorite = !product.IsFavorite;
                 if (TryHandleSessionExpired(ex))
                 {
                     return;
@@ -1897,6 +1899,7 @@ namespace PelnoTia.Addin.Windows
             {
                 if (item.IsInLibrary)
                 {
+                    item.IsSelected = _selectedLibraryItemIds.Contains(item.Id);
                     _libraryItems.Add(item);
                 }
             }
@@ -2526,7 +2529,9 @@ namespace PelnoTia.Addin.Windows
 
             ToastContainer.Visibility = Visibility.Visible;
 
+            var toastVersion = ++_toastVersion;
             await Task.Delay(delayMilliseconds);
+            if (toastVersion != _toastVersion) return;
 
             ToastContainer.Visibility = Visibility.Collapsed;
             ToastText.Text = "";
@@ -3983,8 +3988,7 @@ namespace PelnoTia.Addin.Windows
                    ContainsIgnoreCase(text, "invalid JWT") ||
                    ContainsIgnoreCase(text, "user not authenticated") ||
                    ContainsIgnoreCase(text, "usuário não autenticado") ||
-                   ContainsIgnoreCase(text, "401") ||
-                   ContainsIgnoreCase(text, "403") ||
+                   System.Text.RegularExpressions.Regex.IsMatch(ex?.Message ?? "", @"\b40[13]\b") ||
                    ContainsIgnoreCase(text, "Unauthorized") ||
                    ContainsIgnoreCase(text, "Forbidden");
         }
