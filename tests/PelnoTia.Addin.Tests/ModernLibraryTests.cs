@@ -77,14 +77,14 @@ public class ModernLibraryTests
         string Label(string format, int used) => ModernLocalization.FormatText(format, used + "/5");
 
         Assert.Equal(Label(ModernLocalization.LibraryFreeDownloadsFormat, 0), await downloads.GetFreeQuotaLabelAsync(token));
-        var result = await downloads.TestFreeDownloadAsync(file, token);
+        var result = await downloads.FreeDownloadAsync(file, token);
         Assert.True(File.Exists(result.FilePath));
         Assert.Equal(Label(ModernLocalization.LibraryFreeDownloadsFormat, 1), downloads.LastFreeQuotaLabel);
         for (var i = 2; i <= 5; i++)
-            await downloads.TestFreeDownloadAsync(file, token);
+            await downloads.FreeDownloadAsync(file, token);
         Assert.Equal(Label(ModernLocalization.LibraryDailyLimitReachedFormat, 5), await downloads.GetFreeQuotaLabelAsync(token));
 
-        var refused = await Assert.ThrowsAsync<ModernDownloadQuotaException>(() => downloads.TestFreeDownloadAsync(file, token));
+        var refused = await Assert.ThrowsAsync<ModernDownloadQuotaException>(() => downloads.FreeDownloadAsync(file, token));
         Assert.Equal(ModernProDownloadService.FreeDailyLimitReachedCode, refused.Code);
     }
 
@@ -95,9 +95,9 @@ public class ModernLibraryTests
         var file = new ModernProFileItem { Id = "f0000003-0000-4000-8000-000000000000", Title = "Mesa de Reunião 8 Lugares", S3Key = "pro/mobiliario/mesa-reuniao.rfa" };
         var downloads = new ModernProDownloadService();
 
-        await Assert.ThrowsAsync<Exception>(() => downloads.TestDownloadAsync(file, token));
+        await Assert.ThrowsAsync<Exception>(() => downloads.DownloadAsync(file, token));
         TestBackend.Store.Grant(Hugo, new JsonObject { ["has_addin_access"] = true });
-        var result = await downloads.TestDownloadAsync(file, token);
+        var result = await downloads.DownloadAsync(file, token);
         Assert.Equal(".rfa", Path.GetExtension(result.FilePath));
         Assert.True(result.BytesWritten > 0);
     }

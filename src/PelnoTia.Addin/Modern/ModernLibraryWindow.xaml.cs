@@ -795,17 +795,17 @@ namespace PelnoTia.Addin.Modern
 
 		private void DetailDownloadButton_Click(object sender, RoutedEventArgs e)
 		{
-			TestDownloadButton_Click(sender, e);
+			DownloadButton_Click(sender, e);
 			RefreshDetailsModalState();
 		}
 
 		private void DetailInsertButton_Click(object sender, RoutedEventArgs e)
 		{
-			TestInsertButton_Click(sender, e);
+			InsertButton_Click(sender, e);
 			RefreshDetailsModalState();
 		}
 
-		private async void TestDownloadButton_Click(object sender, RoutedEventArgs e)
+		private async void DownloadButton_Click(object sender, RoutedEventArgs e)
 		{
 			Button button = sender as Button;
 			ModernProFileItem file = button != null ? button.Tag as ModernProFileItem : null;
@@ -833,14 +833,14 @@ namespace PelnoTia.Addin.Modern
 
 				SetLoading(true, _hasAddinAccess ? PelnoTia.Addin.Modern.Localization.ModernLocalization.LibraryGeneratingProDownload : PelnoTia.Addin.Modern.Localization.ModernLocalization.LibraryGeneratingFreeDownload);
 				ModernDownloadResult result = _hasAddinAccess
-					? await _downloadService.TestDownloadAsync(
+					? await _downloadService.DownloadAsync(
 						file,
 						_accessToken,
 						percent => Dispatcher.Invoke(() =>
 						{
 							LibraryStatusText.Text = PelnoTia.Addin.Modern.Localization.ModernLocalization.FormatText(PelnoTia.Addin.Modern.Localization.ModernLocalization.LibraryDownloadingFormat, SafeText(file.Title), percent);
 						}))
-					: await _downloadService.TestFreeDownloadAsync(
+					: await _downloadService.FreeDownloadAsync(
 						file,
 						_accessToken,
 						percent => Dispatcher.Invoke(() =>
@@ -881,7 +881,7 @@ namespace PelnoTia.Addin.Modern
 			}
 		}
 
-		private void TestInsertButton_Click(object sender, RoutedEventArgs e)
+		private void InsertButton_Click(object sender, RoutedEventArgs e)
 		{
 			Button button = sender as Button;
 			ModernProFileItem file = button != null ? button.Tag as ModernProFileItem : null;
@@ -2402,11 +2402,11 @@ namespace PelnoTia.Addin.Modern
 		private void UpdateSummary(int categoryCount, int packageOrNodeCount, List<ModernProFileItem> files, int? displayedFileCountOverride = null)
 		{
 			int displayedFileCount = displayedFileCountOverride ?? (files != null ? files.Count : 0);
-			int fileCount = CountFilesWithImage(files);
+			int imageFileCount = CountFilesWithImage(files);
 			SummaryCategoriesText.Text = categoryCount > 0 ? FormatNumber(categoryCount) : "-";
 			SummaryPackagesText.Text = packageOrNodeCount > 0 ? FormatNumber(packageOrNodeCount) : "-";
 			SummaryFilesText.Text = displayedFileCount > 0 ? FormatNumber(displayedFileCount) : "-";
-			SummaryImagesText.Text = fileCount > 0 ? FormatNumber(fileCount) : "-";
+			SummaryImagesText.Text = imageFileCount > 0 ? FormatNumber(imageFileCount) : "-";
 			DisplayedItemsText.Text = displayedFileCount > 0 ? FormatNumber(displayedFileCount) : "-";
 		}
 

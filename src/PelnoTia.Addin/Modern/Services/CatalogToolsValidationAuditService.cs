@@ -121,7 +121,7 @@ namespace PelnoTia.Addin.Modern.Services
 
         private static string Label(MaintenancePriority priority) => priority == MaintenancePriority.Media ? "Média" : priority.ToString();
 
-        private static string Count(int value) => value >= 0 ? value.ToString() : "não disponível";
+        private static string FormatCount(int value) => value >= 0 ? value.ToString() : "não disponível";
 
         public static CatalogMaintenancePrioritySnapshot BuildMaintenancePrioritySnapshot(CatalogAuditDashboardSnapshot s)
         {
@@ -167,7 +167,7 @@ namespace PelnoTia.Addin.Modern.Services
             if (queue.Count == 0) report.AppendLine().Append("Nenhuma ação pendente.");
             for (int i = 0; i < queue.Count; i++)
                 report.AppendLine().Append((i + 1) + ". [" + Label(queue[i].Priority) + "] " + queue[i].Title + " - "
-                    + queue[i].Description + " | Quantidade: " + Count(queue[i].Quantity));
+                    + queue[i].Description + " | Quantidade: " + FormatCount(queue[i].Quantity));
             return report.ToString();
         }
 
@@ -196,7 +196,7 @@ namespace PelnoTia.Addin.Modern.Services
             var report = new StringBuilder("Simulação de manutenção da Biblioteca PRO (nada é alterado)");
             if (simulations.Count == 0) report.AppendLine().Append("Nenhuma operação necessária.");
             foreach (CatalogMaintenanceSimulationSnapshot simulation in simulations)
-                report.AppendLine().Append("- " + simulation.OperationName + " | Afetados: " + Count(simulation.AffectedCount)
+                report.AppendLine().Append("- " + simulation.OperationName + " | Afetados: " + FormatCount(simulation.AffectedCount)
                     + " | Prioridade: " + Label(simulation.Priority) + " | " + simulation.EstimatedImpact);
             return report.ToString();
         }
@@ -255,8 +255,8 @@ namespace PelnoTia.Addin.Modern.Services
             report.AppendLine().Append("Auditorias registradas: " + history.Count);
             foreach (CatalogAuditHistoryEntry entry in history.OrderByDescending(entry => entry.DateTime))
                 report.AppendLine().Append(entry.DateTime.ToString("dd/MM/yyyy HH:mm:ss") + " | score " + entry.HealthScore
-                    + " | sem thumbnail " + Count(entry.MissingThumbnail) + " | duplicados " + Count(entry.Duplicates)
-                    + " | hashes inválidos " + Count(entry.InvalidHashes ?? -1) + " | relatório " + entry.ReportPath);
+                    + " | sem thumbnail " + FormatCount(entry.MissingThumbnail) + " | duplicados " + FormatCount(entry.Duplicates)
+                    + " | hashes inválidos " + FormatCount(entry.InvalidHashes ?? -1) + " | relatório " + entry.ReportPath);
             return report.ToString();
         }
 
@@ -297,15 +297,15 @@ namespace PelnoTia.Addin.Modern.Services
 
         public static string BuildMaintenancePlanReport(CatalogMaintenancePlanSnapshot plan)
         {
-            CatalogMaintenancePrioritySnapshot p = plan.Priority;
+            CatalogMaintenancePrioritySnapshot priority = plan.Priority;
             var report = new StringBuilder("Plano de manutenção da Biblioteca PRO");
-            report.AppendLine().Append("Status: " + p.HealthStatus + " | Score: " + p.OverallScore + " / 100");
-            report.AppendLine().Append("Famílias: " + Count(p.TotalFamilies) + " | sem categoria: " + Count(p.MissingCategories)
-                + " | sem thumbnail: " + Count(p.MissingThumbnails) + " | duplicados: " + Count(p.DuplicateFamilies)
-                + " | hashes inválidos: " + Count(p.InvalidHashes ?? -1));
+            report.AppendLine().Append("Status: " + priority.HealthStatus + " | Score: " + priority.OverallScore + " / 100");
+            report.AppendLine().Append("Famílias: " + FormatCount(priority.TotalFamilies) + " | sem categoria: " + FormatCount(priority.MissingCategories)
+                + " | sem thumbnail: " + FormatCount(priority.MissingThumbnails) + " | duplicados: " + FormatCount(priority.DuplicateFamilies)
+                + " | hashes inválidos: " + FormatCount(priority.InvalidHashes ?? -1));
             report.AppendLine().Append("Recomendações:");
-            if (p.Recommendations.Count == 0) report.Append(" nenhuma");
-            foreach (string recommendation in p.Recommendations) report.AppendLine().Append("- " + recommendation);
+            if (priority.Recommendations.Count == 0) report.Append(" nenhuma");
+            foreach (string recommendation in priority.Recommendations) report.AppendLine().Append("- " + recommendation);
             report.AppendLine().AppendLine().Append(BuildMaintenanceWorkQueueReport(plan.WorkQueue));
             return report.ToString();
         }
@@ -341,14 +341,14 @@ namespace PelnoTia.Addin.Modern.Services
         {
             CatalogAudit audit = Audit();
             CatalogAuditDashboardSnapshot s = Dashboard(audit);
-            CatalogMaintenancePrioritySnapshot p = BuildMaintenancePrioritySnapshot(s);
+            CatalogMaintenancePrioritySnapshot priority = BuildMaintenancePrioritySnapshot(s);
             var report = new StringBuilder("Auditoria da Biblioteca PRO");
             report.AppendLine().Append("Catálogo: " + CatalogPath + (audit.CatalogFound ? " (encontrado)" : " (não encontrado)"));
             report.AppendLine().Append("Thumbnails: " + CatalogThumbnailsDirectory + (audit.ThumbnailsFound ? " (encontrada)" : " (não encontrada)"));
             report.AppendLine().AppendLine().Append(BuildMaintenancePlanReport(new CatalogMaintenancePlanSnapshot
             {
-                Priority = p,
-                WorkQueue = BuildMaintenanceWorkQueue(s, p)
+                Priority = priority,
+                WorkQueue = BuildMaintenanceWorkQueue(s, priority)
             }));
             return report.ToString();
         }

@@ -20,7 +20,7 @@ namespace PelnoTia.Addin.Modern.Services {
             PropertyNameCaseInsensitive = true
         };
 
-        public async Task<ModernDownloadResult> TestDownloadAsync(
+        public async Task<ModernDownloadResult> DownloadAsync(
             ModernProFileItem file,
             string accessToken,
             Action<int> progressChanged = null,
@@ -41,7 +41,7 @@ namespace PelnoTia.Addin.Modern.Services {
             };
         }
 
-        public async Task<ModernDownloadResult> TestFreeDownloadAsync(
+        public async Task<ModernDownloadResult> FreeDownloadAsync(
             ModernProFileItem file,
             string accessToken,
             Action<int> progressChanged = null,

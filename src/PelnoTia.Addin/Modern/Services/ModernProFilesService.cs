@@ -539,9 +539,9 @@ namespace PelnoTia.Addin.Modern.Services
                        rowPath.StartsWith(scopePath + TechnicalPathSeparator, StringComparison.OrdinalIgnoreCase);
             }
 
-            var parts = BuildTechnicalPath(BuildTaxonomyParts(row));
-            return string.Equals(parts, scopePath, StringComparison.OrdinalIgnoreCase) ||
-                   parts.StartsWith(scopePath + TechnicalPathSeparator, StringComparison.OrdinalIgnoreCase);
+            var technicalPath = BuildTechnicalPath(BuildTaxonomyParts(row));
+            return string.Equals(technicalPath, scopePath, StringComparison.OrdinalIgnoreCase) ||
+                   technicalPath.StartsWith(scopePath + TechnicalPathSeparator, StringComparison.OrdinalIgnoreCase);
         }
 
         private static bool RowMatchesSearch(
