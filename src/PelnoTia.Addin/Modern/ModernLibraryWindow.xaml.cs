@@ -2332,7 +2332,7 @@ namespace PelnoTia.Addin.Modern
 			LibraryStatusBorder.Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(isAlert ? "#FEF2F2" : "#FFFFFF"));
 			LibraryStatusBorder.BorderBrush = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(isAlert ? "#FCA5A5" : "#E2E8F0"));
 			LibraryStatusText.Foreground = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(isAlert ? "#991B1B" : "#0F172A"));
-			LibraryStatusText.FontWeight = isAlert ? FontWeights.SemiBold : FontWeights.SemiBold;
+			LibraryStatusText.FontWeight = FontWeights.SemiBold;
 			LibraryStatusText.Text = isAlert && !StartsWithIgnoreCase(message, PelnoTia.Addin.Modern.Localization.ModernLocalization.LibraryAlertPrefix)
 				? PelnoTia.Addin.Modern.Localization.ModernLocalization.LibraryAlertPrefix + " " + message
 				: message;

@@ -525,8 +525,7 @@ namespace PelnoTia.Addin.Modern
 
         private void OpenLibraryButton_Click(object sender, RoutedEventArgs e)
         {
-            string statusMessage;
-            TryOpenLibrary(out statusMessage);
+            TryOpenLibrary(out _);
         }
 
         public bool TryOpenLibrary(out string statusMessage)
@@ -1331,9 +1330,8 @@ namespace PelnoTia.Addin.Modern
             {
                 ExportCatalogAuditDetailsButton.IsEnabled = false;
                 StatusText.Text = "Exportando detalhes da auditoria...";
-                string result = await Task.Run(() =>
+                StatusText.Text = await Task.Run(() =>
                     CatalogToolsValidationAuditService.ExportDetailCsvFiles(GetDiagnosticsDirectory()));
-                StatusText.Text = result;
             }
             catch
             {

@@ -119,7 +119,7 @@ namespace PelnoTia.Addin.Modern.Services
                 ["session_id"] = SessionId.ToString(),
                 ["addin_key"] = "brisato",
                 ["event_name"] = eventName,
-                ["addin_version"] = "0.9.84",
+                ["addin_version"] = ModernAppInfo.InstalledModernVersion,
                 ["revit_version"] = RevitVersion
             };
 
