@@ -86,11 +86,10 @@ namespace PelnoTia.Addin
                 FamilyLoadHandler = new RevitFamilyLoadHandler();
                 FamilyLoadExternalEvent = ExternalEvent.Create(FamilyLoadHandler);
 
-                var paneProvider = new MainPanelProvider();
                 application.RegisterDockablePane(
                     PaneId,
                     "RevitBlocks Pro",
-                    paneProvider);
+                    new MainPanelProvider());
                 application.RegisterDockablePane(ModernPaneId, "RevitBlocks Pro Hub", new MainPanelProvider(() => new ModernMainPanel()));
 
                 application.Idling += Application_Idling;
